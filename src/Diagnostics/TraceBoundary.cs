@@ -79,7 +79,7 @@ namespace Nordetra.Diagnostics
 
             // Only the boundary on top of the stack may be stopped; compared by reference, and an
             // empty stack fails too unless boundary is null.
-            if (boundaries.LastOrDefault() != boundary)
+            if (boundaries.FirstOrDefault() != boundary)
             {
                 throw new InvalidOperationException("A logical operation has not been stopped. The trace boundary is not at the top of the stack.");
             }
