@@ -9,11 +9,15 @@ namespace Nordetra.Tests
         [Fact]
         public void FillsHtmlTemplateEncodedAndLocalized()
         {
-            var template = new DynamicTemplate("<p>@greeting@ [name][missing]</p>", DynamicTemplateFormat.Html, key => key == "greeting" ? "Hello" : key);
+            var greeting = "Hello";
+            var template = new DynamicTemplate("<p>@greeting@ [name][missing]</p>", DynamicTemplateFormat.Html, key => key == "greeting" ? greeting : key);
 
             var text = template.ApplyTemplate(new Dictionary<string, string> { { "name", "<b>Ann & Bo</b>" } });
 
             Assert.Equal("<p>Hello &lt;b&gt;Ann &amp; Bo&lt;/b&gt;</p>", text);
+
+            greeting = "Hej";
+            Assert.Equal("<p>Hej Bo</p>", template.ApplyTemplate(new Dictionary<string, string> { { "name", "Bo" } }));
         }
 
         [Fact]

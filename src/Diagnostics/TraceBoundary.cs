@@ -59,9 +59,9 @@ namespace Nordetra.Diagnostics
         {
             var boundaries = Trace.CorrelationManager.LogicalOperationStack.ToArray();
 
-            // Walks the array from the last element back, so the oldest matching boundary is
+            // The array lists the top of the stack first, so the innermost matching boundary is
             // returned if a type is nested.
-            for (var i = boundaries.Length - 1; i >= 0; i--)
+            for (var i = 0; i < boundaries.Length; i++)
             {
                 var boundary = boundaries[i] as TraceBoundary;
                 if (boundary != null && boundary.Type == type)

@@ -70,11 +70,12 @@ namespace Nordetra.Diagnostics
 
         private static byte[] hash(string toHash)
         {
-            var instance = MD5.Create();
-
-            // ASCII turns non-ASCII characters into '?', so details differing only in those
-            // characters hash alike.
-            return instance.ComputeHash(Encoding.ASCII.GetBytes(toHash));
+            using (var instance = MD5.Create())
+            {
+                // ASCII turns non-ASCII characters into '?', so details differing only in those
+                // characters hash alike.
+                return instance.ComputeHash(Encoding.ASCII.GetBytes(toHash));
+            }
         }
 
         public override string ToString()
@@ -105,7 +106,10 @@ namespace Nordetra.Diagnostics
             this.MachineName = Environment.MachineName;
             // Captures the Windows process identity, not the web user, and runs for every trace
             // record.
-            this.PrincipalName = WindowsIdentity.GetCurrent().Name;
+            using (var identity = WindowsIdentity.GetCurrent())
+            {
+                this.PrincipalName = identity.Name;
+            }
             var process = Process.GetCurrentProcess();
             this.ProcessName = process.ProcessName;
             this.ProcessId = process.Id;

@@ -34,9 +34,8 @@ namespace Nordetra.Text
             Func<string, bool> isItemCustomEncoded = null, 
             Func<string, bool> isItemNotEncoded = null)
         {
-            // The template text is overwritten with its localized form, so later calls see no "@"
-            // markers and the localizer runs only once per instance.
-            this._templateText = localizationRegex.Replace(_templateText, (x) =>
+            // The localized text is kept for this call only, so each call localizes the template anew.
+            var templateText = localizationRegex.Replace(_templateText, (x) =>
             {
                 var localizationTemplateName = x.Groups["LocalizationTemplateName"].Value;
 
@@ -49,7 +48,7 @@ namespace Nordetra.Text
                 return "";
             });
 
-            return tokenRegex.Replace(_templateText, (x) =>
+            return tokenRegex.Replace(templateText, (x) =>
             {
                 var templateName = x.Groups["TemplateName"].Value;
                 try
