@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Web;
-using System.Security.Principal;
 
 namespace Nordetra.Diagnostics
 {
