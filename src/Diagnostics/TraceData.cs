@@ -150,19 +150,14 @@ namespace Nordetra.Diagnostics
         {
             var message = tryFormat(format, args);
             
-            var traceData = new TraceData(message, parameters, ex);
-            return traceData;
+            return new TraceData(message, parameters, ex);
         }
 
         public override string ToString()
         {
-            var sb = new StringBuilder();
-
             // Round-trip "o" format keeps the UTC time exact; null fields appear as empty quotes.
-            sb.AppendFormat("{0:o} m:'{1}' pid:{2} tid:{3} pn:'{4}' u:'{5}' url:'{6}' msg:'{7}' pa:'{8}' ex:'{9}'",
+            return String.Format("{0:o} m:'{1}' pid:{2} tid:{3} pn:'{4}' u:'{5}' url:'{6}' msg:'{7}' pa:'{8}' ex:'{9}'",
                 this.CreatedUTC, this.MachineName, this.ProcessId, this.ThreadId, this.ProcessName, this.PrincipalName, this.Url, this.Message, this.Parameters == null ? null : dictionaryToString(this.Parameters), this.ExceptionData == null ? null : this.ExceptionData.ToString());
-
-            return sb.ToString();
         }
 
         private static string dictionaryToString(IDictionary<string, string> dictionary)
